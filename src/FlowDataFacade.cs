@@ -185,6 +185,30 @@ namespace Prisavia.Engine.Domain
         {
             return DoGetFlowDatas(hosCode, name, type, null, null, null);
         }
+
+        /// <summary>
+        /// 按单位、名称、类型、子系统、业务编号和文档类型筛选流程数据列表，空的条件不参与筛选
+        /// </summary>
+        public DataTable DoGetFlowDatas(string hosCode, string name, string type, string subSystemId, string businessCode, string documentType)
+        {
+            SqlExpression qry = Factory.Queryable<SqlExpression>();
+            var subQry = qry.Qry<FlowDataEntity>();
+            Expression condition = Factory.Where(_ => subQry.HosCode == hosCode);
+            if (!string.IsNullOrEmpty(name))
+                condition = qry.AndAlso(condition, _ => subQry.Name.Contains(name));
+            if (!string.IsNullOrEmpty(type))
+                condition = qry.AndAlso(condition, _ => subQry.Dntype == type);
+            if (!string.IsNullOrEmpty(subSystemId))
+                condition = qry.AndAlso(condition, _ => subQry.SubSystemId == subSystemId);
+            if (!string.IsNullOrEmpty(businessCode))
+                condition = qry.AndAlso(condition, _ => subQry.BusinessCode == businessCode);
+            if (!string.IsNullOrEmpty(documentType))
+                condition = qry.AndAlso(condition, _ => subQry.DocumentType == documentType);
+            return qry.Select(_ => new
+                { subQry.Id, subQry.Code, subQry.Name, subQry.Dntype, subQry.DocumentType, subQry.RunnerName, subQry.CodeVersion,
+                subQry.SubSystemId, subQry.BusinessCode, subQry.UpdateTime }).From(_ => new { subQry }).Where(condition)
+                .OrderBy(_ => new { subQry.Name }).GetTable();
+        }
         #endregion
     }
 

@@ -24,6 +24,32 @@ namespace Prisavia.Engine.Domain
         {
             return FlowData.GetDefineUserTable(pickedUsers); 
         }
+        /// <summary>
+        /// 按选人方式取单位内的人员：指定人员、部门的人员或角色的人员，结果含 Id 列
+        /// </summary>
+        public DataTable DoGetUsers(PickedUsers pickedUsers)
+        {
+            List<string> ids = pickedUsers.UserIds;
+            string column = "HspStaffId";
+            if (pickedUsers.Type == PickedUsersType.Dept)
+            {
+                ids = pickedUsers.DeptIds;
+                column = "DeptId";
+            }
+            else if (pickedUsers.Type == PickedUsersType.Role)
+            {
+                ids = pickedUsers.RoleIds;
+                column = "RoleId";
+            }
+            string sql = "SELECT HspStaffId AS \"Id\", Name AS \"Name\" FROM gdaphp.HspStaff WHERE HosCode = {0} AND " + column
+                + " = ANY({1}) ORDER BY OrderNum";
+            return this.ExpressToDataTable(this.MappingFacade.QueryExpressTable(sql, new Dictionary<string, object>
+            {
+                { "{0}", pickedUsers.HosCode },
+                { "{1}", ids.ToArray() }
+            }));
+        }
+
         private DataTable ExpressToDataTable(ExpressTable express)
         {
             DataTable table = new DataTable();

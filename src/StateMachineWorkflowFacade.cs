@@ -460,6 +460,21 @@ namespace Prisavia.Engine.Domain
             return null;
         }
 
+        /// <summary>
+        /// 流程最近一个节点的发送人
+        /// </summary>
+        public static string GetSender(string hosCode, string dataId, string procId)
+        {
+            var qry = Factory.Queryable<SqlExpression>();
+            var a = qry.Qry<FlowNodeEntity>();
+            var nodes = qry.Select(_ => new { a.Sender })
+                .From(_ => new { a })
+                .Where(_ => a.HosCode.EqualsHosCode(hosCode) && a.DataId == dataId && a.ProcId == procId)
+                .OrderBy(_ => new { a.StartTime })
+                .GetEntities();
+            return nodes.Count == 0 ? null : nodes[nodes.Count - 1].Sender;
+        }
+
         private static void _workflowRuntime_WorkflowIdled(object sender, WorkflowEventArgs e)
         {
         }

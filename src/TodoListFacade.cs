@@ -116,6 +116,65 @@ namespace Prisavia.Engine.Domain
         }
 
         /// <summary>
+        /// 取我的待办：每个流程一行，按条件筛选
+        /// </summary>
+        public DataTable GetStayFlow(TodoCond cond)
+        {
+            var querySql = Factory.Queryable<SqlExpression>();
+            FlowProcEntity proc = querySql.Qry<FlowProcEntity>();
+            FlowNodeEntity node = querySql.Qry<FlowNodeEntity>();
+            StaffEntity author = querySql.Qry<StaffEntity>();
+            System.Linq.Expressions.Expression condition = Factory.Where(_ => node.ProcId == proc.Id && author.Id == proc.AuthorId);
+            if (!string.IsNullOrEmpty(cond.HosCode))
+                condition = querySql.AndAlso(condition, _ => proc.HosCode == cond.HosCode);
+            if (!string.IsNullOrEmpty(cond.DataId))
+                condition = querySql.AndAlso(condition, _ => proc.DataId == cond.DataId);
+            if (!string.IsNullOrEmpty(cond.AuthorId))
+                condition = querySql.AndAlso(condition, _ => proc.AuthorId == cond.AuthorId);
+            if (!string.IsNullOrEmpty(cond.CurStaffId))
+                condition = querySql.AndAlso(condition, _ => node.Receiver == cond.CurStaffId);
+            if (cond.StartTime1 != DateTime.MinValue)
+                condition = querySql.AndAlso(condition, _ => proc.StartTime >= cond.StartTime1);
+            if (cond.StartTime2 != DateTime.MinValue)
+                condition = querySql.AndAlso(condition, _ => proc.StartTime <= cond.StartTime2);
+            if (cond.EndTime1 != DateTime.MinValue)
+                condition = querySql.AndAlso(condition, _ => proc.EndTime >= cond.EndTime1);
+            if (cond.EndTime2 != DateTime.MinValue)
+                condition = querySql.AndAlso(condition, _ => proc.EndTime <= cond.EndTime2);
+            if (cond.IsTerm == true)
+                condition = querySql.AndAlso(condition, _ => proc.EndTime != null);
+            else if (cond.IsTerm == false)
+                condition = querySql.AndAlso(condition, _ => proc.EndTime == null);
+            if (!string.IsNullOrEmpty(cond.ProcName))
+                condition = querySql.AndAlso(condition, _ => proc.ProcName == cond.ProcName);
+            if (!string.IsNullOrEmpty(cond.Author))
+                condition = querySql.AndAlso(condition, _ => author.Name == cond.Author);
+            DataTable dataTable = querySql.Select(_ => new
+            {
+                ProcId = proc.Id, proc.DataId, proc.ProcName, proc.StepName, proc.AuthorId, Author = author.Name, proc.StartTime, proc.EndTime,
+                NodeId = node.Id, node.Receiver, NodeStartTime = node.StartTime, NodeEndTime = node.EndTime, node.ReadTime
+            }).From(_ => new { proc, node, author }).Where(condition).OrderBy(_ => new { proc.StartTime }).GetTable();
+            foreach (var rows in dataTable.AsEnumerable().GroupBy(x => x["ProcId"]).ToList())
+                RemoveTheSame(dataTable, rows.ToList(), cond.IsHandle);
+            return DistinctTable(dataTable, cond.IsHandle);
+        }
+
+        /// <summary>
+        /// 用户在公文各流程中的最近节点完成时间，未办理的为 DateTime.MinValue
+        /// </summary>
+        public Dictionary<string, DateTime> GetProcsByUsers(string dataId, string userId)
+        {
+            var querySql = Factory.Queryable<SqlExpression>();
+            FlowNodeEntity node = querySql.Qry<FlowNodeEntity>();
+            var nodes = querySql.Select(_ => new { node.ProcId, node.EndTime }).From(_ => new { node })
+                .Where(_ => node.DataId == dataId && node.Receiver == userId).OrderBy(_ => new { node.StartTime }).GetEntities();
+            Dictionary<string, DateTime> result = new Dictionary<string, DateTime>();
+            foreach (var item in nodes)
+                result[item.ProcId] = item.EndTime;
+            return result;
+        }
+
+        /// <summary>
         /// 已结束的记录设为查看模式
         /// </summary>
         /// <param name="dataTable"></param>

@@ -102,6 +102,22 @@ namespace Prisavia.Engine.Domain
             // This is null when GetFinalDoc returns no form for the next step.
             return entity;
         }
+
+        /// <summary>
+        /// 取步骤已保存的最高版本号，没有时为空
+        /// </summary>
+        private static string GetLastVersion(string hosCode, string dataId, string procId, string stepName)
+        {
+            var queryable = Factory.Queryable<SqlExpression>();
+            var entity = queryable.Qry<FlowTraceEntity>();
+            var versions = queryable.Select(_ => new { entity.Version }).From(_ => new { entity })
+                .Where(_ => BussinessExtenstions.EqualsHosCode(entity.HosCode, hosCode)
+                    && entity.DataId == dataId && entity.ProcId == procId && entity.StepName == stepName)
+                .GetEntities();
+            if (versions.Count == 0)
+                return "";
+            return versions.Max(x => int.Parse(x.Version)).ToString();
+        }
         #endregion
 
         #region GetData
