@@ -55,7 +55,7 @@ namespace Prisavia.Engine.Domain
             if (string.IsNullOrEmpty(name))
                 throw new ArgumentException("公文类型编号丢失");
 
-            string typeName = "";
+            string typeName = name;
             var db = Factory.Queryable<SqlExpression>();
             var qry = db.Qry<DocumentTypeEntity>();
             var query =

@@ -81,6 +81,19 @@ namespace Prisavia.Engine.Tests
         }
 
         [Fact]
+        public void WorkflowPolicyMapsOfficeRolesToItsBuiltInRoles()
+        {
+            var policy = new WorkflowPolicy();
+            Assert.Equal(WorkflowPolicy.RolesClerk, policy.ShiftRole("公文输入员"));
+            Assert.Equal(WorkflowPolicy.RolesAdministrator, policy.ShiftRole("公文管理员"));
+            Assert.Equal(WorkflowPolicy.RolesUser, policy.ShiftRole("审核员"));
+            Assert.DoesNotContain(policy.ShiftRole(""), policy.GetAllRoles());
+            Assert.Equal(policy.GetAllRoles(), policy.GetAllIssuer().Select(x => x.Role));
+            Assert.Equal(new[] { WorkflowPolicy.RolesAdministrator },
+                new Prisavia.Common.Domain.IssuerFactory().GetUserIssuer(typeof(WorkflowPolicy), "u9"));
+        }
+
+        [Fact]
         public void AnEndedDocumentIsRecalledOnlyByAnAdministrator()
         {
             FlowEnviron environ = Environ(Guid.NewGuid().ToString());
