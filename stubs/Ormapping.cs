@@ -413,7 +413,7 @@ namespace Prisavia.Ormapping
         /// <summary>Whether two unit codes name the same unit; in a query it is the SQL "=".</summary>
         public static bool EqualsHosCode(this string hosCode, string other)
         {
-            return string.Equals(hosCode, other, StringComparison.OrdinalIgnoreCase);
+            return hosCode == other;
         }
     }
 

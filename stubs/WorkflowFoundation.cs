@@ -192,11 +192,11 @@ namespace System.Workflow.Runtime
         public event EventHandler<WorkflowTerminatedEventArgs> WorkflowTerminated;
         public event EventHandler<WorkflowEventArgs> WorkflowIdled;
 
-        public bool IsStarted { get; private set; }
+        private bool _isStarted;
 
         public void AddService(object service)
         {
-            if (IsStarted) throw new InvalidOperationException("运行时已启动，不能再添加服务");
+            if (_isStarted) throw new InvalidOperationException("运行时已启动，不能再添加服务");
             _services.Add(service);
             var runtimeService = service as WorkflowRuntimeService;
             if (runtimeService != null) runtimeService.Runtime = this;
@@ -209,7 +209,7 @@ namespace System.Workflow.Runtime
 
         public void StartRuntime()
         {
-            IsStarted = true;
+            _isStarted = true;
         }
 
         public WorkflowInstance CreateWorkflow(Type workflowType, Dictionary<string, object> parameters)
