@@ -59,7 +59,7 @@ namespace Prisavia.Engine.Domain {
         public virtual bool IsSend(FlowMsg msg) {
             // Uses the Step built from Msg, not from the msg argument, so Msg must already be
             // assigned or Step is null here.
-            return Step.IsSend(msg.Step.CurStep);
+            return Step.IsSend(Step.GetStepName(msg.Step.CurStep, true));
         }
 
         /// <summary>

@@ -59,13 +59,13 @@ namespace Prisavia.Engine.Domain
         }
         public bool IsTerminate()
         {
-            GeneralMethod.VerifyNull(_environ.InstanceId, "InstanceId");
+            GeneralMethod.VerifyNull(_environ.ProcId, "ProcId");
 
             var queryable = Factory.Queryable<SqlExpression>();
-            var flowWfinstEntity = queryable.Qry<FlowWfinstEntity>();
-            var sql = queryable.Select(_ => new { flowWfinstEntity.Id }).From(_ => new { flowWfinstEntity })
-                .Where(_ => flowWfinstEntity.Id == _environ.InstanceId && flowWfinstEntity.Status == "结束");
-            // True only when the instance row exists with status "结束"; a missing instance also
+            var flowProcEntity = queryable.Qry<FlowProcEntity>();
+            var sql = queryable.Select(_ => new { flowProcEntity.Id }).From(_ => new { flowProcEntity })
+                .Where(_ => flowProcEntity.Id == _environ.ProcId && flowProcEntity.EndTime != null);
+            // True only when the process row exists with an end time; a missing process also
             // gives false.
             return sql.GetEntities().Count > 0;
         }

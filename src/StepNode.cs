@@ -53,11 +53,11 @@ namespace Prisavia.Engine.Domain {
             var entities = where.GetEntities();
             var entitysSaved = new List<object>();
             foreach (var flowNodeEntity in entities) {
-                // Nodes sent from the step and nodes received at it are both collected by Id for
-                // saving. Nodes not tied to the step are left out.
+                // Nodes sent from the step are collected by Id for deletion, nodes received at it
+                // for reopening. Nodes not tied to the step are left out.
                 if (flowNodeEntity.SendStepName == stepName) {
                     var entity = new FlowNodeEntity { Id = flowNodeEntity.Id };
-                    entity.HitTestClip.ProcessMode = ProcessMode.DataState;
+                    entity.HitTestClip.ProcessMode = ProcessMode.Delete;
                     entitysSaved.Add(entity);
                 } else if (flowNodeEntity.ReceiveStepName == stepName) {
                     var entity = new FlowNodeEntity { Id = flowNodeEntity.Id };

@@ -543,13 +543,13 @@ namespace Prisavia.Ormapping
             if (entity.ProcessMode != ProcessMode.Insert && !entity.IsOpenIdHolder)
             {
                 string sets = string.Join("", columns.Select((c, i) => ", " + c + " = @v" + i));
-                if (entity.Id != null && NonQuery(conn, "UPDATE " + table + " SET " + key + " = @id" + sets + " WHERE " + key + " = @id", values) > 0)
+                if (!string.IsNullOrEmpty(entity.Id) && NonQuery(conn, "UPDATE " + table + " SET " + key + " = @id" + sets + " WHERE " + key + " = @id", values) > 0)
                 {
                     entity.Changes.Clear();
                     return;
                 }
             }
-            if (entity.Id == null)
+            if (string.IsNullOrEmpty(entity.Id))
             {
                 entity.Id = GetEntitiesIds(entity.GetType(), 1);
                 values["@id"] = entity.Id;

@@ -138,6 +138,18 @@ namespace Prisavia.Engine.Tests
         }
 
         [Fact]
+        public void ARepeatedStepWithTwoReceiversIsSentOnFromItsOwnPass()
+        {
+            string procId = Send(Open(Unstructured, "u1"), "审核", "u2", "u3").Id;
+            new FlowFacade().Back(Open(Unstructured, "u3", procId));
+            Send(Open(Unstructured, "u1", procId), "审核", "u2", "u3");
+            new FlowFacade().Back(Open(Unstructured, "u3", procId));
+
+            Assert.Equal(0L, NodeCount(procId, "ReceiveStepName = '审核$1' AND EndTime IS NULL"));
+            Assert.Equal(1L, NodeCount(procId, "ReceiveStepName = '起草$2' AND Receiver = 'u1' AND EndTime IS NULL"));
+        }
+
+        [Fact]
         public void PostDataToTheCompletedStateEndsTheDocument()
         {
             string procId = Draft(Unstructured);
@@ -194,6 +206,7 @@ namespace Prisavia.Engine.Tests
             new FlowFacade().Rollback(environ, null);
             Assert.Equal("起草", Db.Scalar("SELECT StepName FROM FlowProc WHERE FlowProcId = @p0", procId));
             Assert.Equal(0L, NodeCount(procId, "ReceiveStepName = '起草' AND EndTime IS NOT NULL"));
+            Assert.Equal(0L, NodeCount(procId, "SendStepName = '起草'"));
 
             environ.StaffId = "u9";
             new FlowFacade().Rollback(environ, "审核");
@@ -216,6 +229,7 @@ namespace Prisavia.Engine.Tests
             Assert.Equal(3, ((Leave)read.Data.Value).Amount);
             Send(read, "结束");
             Assert.Equal(1L, Db.Scalar("SELECT count(*) FROM gdaflow.Leave WHERE Title = @p0", title));
+            Assert.NotEqual("", Db.Scalar("SELECT LeaveId FROM gdaflow.Leave WHERE Title = @p0", title));
         }
 
         [Fact]

@@ -96,12 +96,17 @@ namespace Prisavia.Engine.Tests
         [Fact]
         public void AnEndedDocumentIsRecalledOnlyByAnAdministrator()
         {
-            FlowEnviron environ = Environ(Guid.NewGuid().ToString());
-            Db.Execute("INSERT INTO FlowWfinst (FlowWfinstId, Status) VALUES (@p0, '结束')", environ.InstanceId);
-            environ.DataId = Db.SaveDefinition("UnstructuredRunner").Id;
+            string dataId = Db.SaveDefinition("UnstructuredRunner").Id;
+            string procId = FlowTests.Send(new FlowFacade().GetData(FlowTests.Msg(dataId, "u1")), "审核", "u3").Id;
+            FlowTests.Send(new FlowFacade().GetData(FlowTests.Msg(dataId, "u3", procId)), "结束");
+            FlowEnviron environ = FlowTests.Msg(dataId, "u1", procId).Environ;
 
-            var error = Assert.Throws<CustomException>(() => StateMachineWorkflowFacade.Rollback(environ, "审核"));
+            var error = Assert.Throws<CustomException>(() => new FlowFacade().Rollback(environ, null));
             Assert.Equal("公文已经结束，非系统管理员无法召回！", error.Message);
+            environ.StaffId = "u9";
+            new FlowFacade().Rollback(environ, null);
+            Assert.Equal(DBNull.Value, Db.Scalar("SELECT EndTime FROM FlowProc WHERE FlowProcId = @p0", procId));
+            Assert.Equal("u3", Db.Scalar("SELECT Receiver FROM FlowNode WHERE ProcId = @p0 AND EndTime IS NULL", procId));
         }
     }
 }
