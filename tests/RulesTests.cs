@@ -89,6 +89,8 @@ namespace Prisavia.Engine.Tests
             Assert.Equal(WorkflowPolicy.RolesUser, policy.ShiftRole("审核员"));
             Assert.DoesNotContain(policy.ShiftRole(""), policy.GetAllRoles());
             Assert.Equal(policy.GetAllRoles(), policy.GetAllIssuer().Select(x => x.Role));
+            // u9 is among the staff that Db's static constructor writes, whichever test runs first.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Db).TypeHandle);
             Assert.Equal(new[] { WorkflowPolicy.RolesAdministrator },
                 new Prisavia.Common.Domain.IssuerFactory().GetUserIssuer(typeof(WorkflowPolicy), "u9"));
         }
