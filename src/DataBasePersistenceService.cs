@@ -20,6 +20,9 @@ namespace Prisavia.Engine.Domain {
 
         // 自动重载标志
         private bool unloadOnIdle = false;
+
+        // Armed reload timers by instance id, held until they fire so the collector cannot take them.
+        private Dictionary<Guid, Timer> timers = new Dictionary<Guid, Timer>();
         #endregion
 
         #region 实现从获取父类的抽象属性
@@ -52,6 +55,12 @@ namespace Prisavia.Engine.Domain {
                 // the reload fires at once; a period of -1 ms means the timer never repeats.
                 time = next.ExpiresAt - DateTime.UtcNow;
                 Timer timer = new Timer(callback, next.WorkflowInstanceId, (time < TimeSpan.Zero) ? TimeSpan.Zero : time, new TimeSpan(-1L));
+                lock (timers) {
+                    Timer older;
+                    if (timers.TryGetValue(next.WorkflowInstanceId, out older))
+                        older.Dispose();
+                    timers[next.WorkflowInstanceId] = timer;
+                }
             }
         }
         /// <summary>
@@ -59,6 +68,8 @@ namespace Prisavia.Engine.Domain {
         /// timer was created.
         /// </summary>
         private void ReloadWorkflow(object id) {
+            lock (timers)
+                timers.Remove((Guid)id);
             this.Runtime.GetWorkflow((Guid)id).Load();
         }
 
@@ -159,8 +170,8 @@ namespace Prisavia.Engine.Domain {
                 cmd.Transaction = tran;
                 cmd.ExecuteNonQuery();
 
-                // For a root that is not a token activity no entity is built, so the transaction
-                // commits the delete alone and the row is removed.
+                // The row is written again for every activity, token activity or not, so a later
+                // load finds it.
                 FlowWfinstEntity wfinst = this.CreateWfinst(rootActivity, workflowBytes, id);
                 if (wfinst != null) {
 
@@ -200,11 +211,11 @@ namespace Prisavia.Engine.Domain {
 
         // 创建需要持久化的实体
         private FlowWfinstEntity CreateWfinst(System.Workflow.ComponentModel.Activity rootActivity, byte[] workflowBytes, Guid id) {
+            // An activity without a token, such as a completed context activity, is saved without
+            // the token's host code, data id and code version.
             ITokenWorkflowActivity token = rootActivity as ITokenWorkflowActivity;
-            if (token == null)
-                return null;
             FlowWfinstEntity wfinst = new FlowWfinstEntity();
-            wfinst.HosCode = token.Token.FlowMsg.Environ.HosCode;
+            wfinst.HosCode = token?.Token.FlowMsg.Environ.HosCode;
             StateMachineWorkflowActivity stateMachine = rootActivity as StateMachineWorkflowActivity;
             if (stateMachine != null) {
                 wfinst.Status = stateMachine.CurrentStateName;
@@ -217,10 +228,10 @@ namespace Prisavia.Engine.Domain {
             wfinst.Name = rootActivity.Name;
             // The record code is the data id from the token's environment, linking the instance to
             // its business data row.
-            wfinst.Code = token.Token.FlowMsg.Environ.DataId;
+            wfinst.Code = token?.Token.FlowMsg.Environ.DataId;
             wfinst.Content = workflowBytes;
             wfinst.UpdateTime = Common.Domain.GeneralMethod.CurrentSysDateTime;
-            wfinst.CodeVersion = token.Token.FlowMsg.Environ.CodeVersion;
+            wfinst.CodeVersion = token?.Token.FlowMsg.Environ.CodeVersion ?? 0;
             wfinst.Id = id.ToString();
             return wfinst;
         }

@@ -127,13 +127,14 @@ namespace Prisavia.Engine.Domain
                 lock (_workflowSync)
                 {
                     // Second null check under the lock so concurrent first callers create and
-                    // start only one runtime with the two handlers attached.
+                    // start only one runtime with the two handlers attached; the field is set last.
                     if (_workflowRuntime == null)
                     {
-                        _workflowRuntime = new WorkflowRuntime();
-                        _workflowRuntime.WorkflowCompleted += new EventHandler<WorkflowCompletedEventArgs>(_workflowRuntime_WorkflowCompleted);
-                        _workflowRuntime.WorkflowTerminated += new EventHandler<WorkflowTerminatedEventArgs>(_workflowRuntime_WorkflowTerminated);
-                        _workflowRuntime.StartRuntime();
+                        WorkflowRuntime workflowRuntime = new WorkflowRuntime();
+                        workflowRuntime.WorkflowCompleted += new EventHandler<WorkflowCompletedEventArgs>(_workflowRuntime_WorkflowCompleted);
+                        workflowRuntime.WorkflowTerminated += new EventHandler<WorkflowTerminatedEventArgs>(_workflowRuntime_WorkflowTerminated);
+                        workflowRuntime.StartRuntime();
+                        _workflowRuntime = workflowRuntime;
                     }
                 }
             }
@@ -162,6 +163,7 @@ namespace Prisavia.Engine.Domain
             // All three entries are removed per instance so the static tables do not keep growing
             // with finished ids.
             _waitHandles.Remove(instance.InstanceId);
+            waitHandle.Dispose();
             if (fault != null) throw fault;
             return returnValues;
         }

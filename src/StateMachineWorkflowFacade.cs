@@ -49,19 +49,22 @@ namespace Prisavia.Engine.Domain
                     List<WorkflowInstance> instances = _loadedWorkflowInstances[wfType];
                     // Walks the list backwards so removing an item does not shift the entries
                     // still to be checked.
-                    for (int i = instances.Count - 1; i > -1; i--)
+                    lock (instances)
                     {
-                        WorkflowInstance instance = instances[i];
-                        try
+                        for (int i = instances.Count - 1; i > -1; i--)
                         {
-                            if (instance.InstanceId == instanceId)
+                            WorkflowInstance instance = instances[i];
+                            try
                             {
-                                instance.Abort();
-                                instances.Remove(instance);
+                                if (instance.InstanceId == instanceId)
+                                {
+                                    instance.Abort();
+                                    instances.Remove(instance);
+                                }
                             }
+                            catch
+                            { }
                         }
-                        catch
-                        { }
                     }
                 }
             }
@@ -79,10 +82,13 @@ namespace Prisavia.Engine.Domain
                 if (_loadedWorkflowInstances.ContainsKey(wfType))
                 {
                     List<WorkflowInstance> instances = _loadedWorkflowInstances[wfType];
-                    foreach (WorkflowInstance instance in instances)
+                    lock (instances)
                     {
-                        try { instance.Abort(); }
-                        catch { }
+                        foreach (WorkflowInstance instance in instances)
+                        {
+                            try { instance.Abort(); }
+                            catch { }
+                        }
                     }
                 }
                 _loadedWftypes.Remove(dataId);
@@ -131,8 +137,14 @@ namespace Prisavia.Engine.Domain
             // Each call starts an instance, exchanges data through the message pump and closes it,
             // so no instance stays loaded between calls.
             Guid instanceId = Start(msg);
-            msg = _messagePump.GetData(instanceId, msg);
-            Close(instanceId);
+            try
+            {
+                msg = _messagePump.GetData(instanceId, msg);
+            }
+            finally
+            {
+                Close(instanceId);
+            }
 
             return msg;
         }
@@ -140,8 +152,15 @@ namespace Prisavia.Engine.Domain
         public static object PostData(FlowMsg msg)
         {
             Guid instanceId = Start(msg);
-            object result = _messagePump.PostData(instanceId, msg);
-            Close(instanceId);
+            object result;
+            try
+            {
+                result = _messagePump.PostData(instanceId, msg);
+            }
+            finally
+            {
+                Close(instanceId);
+            }
 
             return result;
         }
@@ -304,12 +323,18 @@ namespace Prisavia.Engine.Domain
             {
                 try
                 {
-                    foreach (KeyValuePair<Type, List<WorkflowInstance>> pair in _loadedWorkflowInstances)
+                    lock (_loadedWorkflowInstances)
                     {
-                        if (pair.Value.Contains(loadFlowInstance))
+                        foreach (KeyValuePair<Type, List<WorkflowInstance>> pair in _loadedWorkflowInstances)
                         {
-                            pair.Value.Remove(loadFlowInstance);
-                            break;
+                            lock (pair.Value)
+                            {
+                                if (pair.Value.Contains(loadFlowInstance))
+                                {
+                                    pair.Value.Remove(loadFlowInstance);
+                                    break;
+                                }
+                            }
                         }
                     }
                     loadFlowInstance.Abort();
@@ -327,28 +352,29 @@ namespace Prisavia.Engine.Domain
             #region 启动工作流的运行时
             // The runtime is created once per process with double-checked locking; the services
             // must be added before StartRuntime, since a started runtime does not accept new
-            // services.
+            // services, and the field is set only after that, so no other thread uses it earlier.
             if (_workflowRuntime == null)
             {
                 lock (_workflowSync)
                 {
                     if (_workflowRuntime == null)
                     {
-                        _workflowRuntime = new WorkflowRuntime();
-                        _workflowRuntime.AddService(_messagePump);
+                        WorkflowRuntime workflowRuntime = new WorkflowRuntime();
+                        workflowRuntime.AddService(_messagePump);
                         _scheduler = new ManualWorkflowSchedulerService();
-                        _workflowRuntime.AddService(_scheduler);
+                        workflowRuntime.AddService(_scheduler);
 
-                        _workflowRuntime.WorkflowCompleted += new EventHandler<WorkflowCompletedEventArgs>(_workflowRuntime_WorkflowCompleted);
-                        _workflowRuntime.WorkflowTerminated += new EventHandler<WorkflowTerminatedEventArgs>(_workflowRuntime_WorkflowTerminated);
-                        _workflowRuntime.WorkflowIdled += new EventHandler<WorkflowEventArgs>(_workflowRuntime_WorkflowIdled);
+                        workflowRuntime.WorkflowCompleted += new EventHandler<WorkflowCompletedEventArgs>(_workflowRuntime_WorkflowCompleted);
+                        workflowRuntime.WorkflowTerminated += new EventHandler<WorkflowTerminatedEventArgs>(_workflowRuntime_WorkflowTerminated);
+                        workflowRuntime.WorkflowIdled += new EventHandler<WorkflowEventArgs>(_workflowRuntime_WorkflowIdled);
 
-                        _workflowRuntime.StartRuntime();
+                        workflowRuntime.StartRuntime();
 
                         // Compiled definitions are loaded from bytes, so the runtime cannot find
                         // them by name; this handler maps a requested assembly back to the cached
                         // one.
                         AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
+                        _workflowRuntime = workflowRuntime;
                     }
                 }
             }
@@ -430,14 +456,18 @@ namespace Prisavia.Engine.Domain
 
             // Drops instances the runtime no longer holds, such as ones already closed or aborted.
             ReadOnlyCollection<WorkflowInstance> _loadFlows = _workflowRuntime.GetLoadedWorkflows();
-            instances.RemoveAll(x => !_loadFlows.Contains(x));
+            lock (instances)
+                instances.RemoveAll(x => !_loadFlows.Contains(x));
 
             // Drops instance lists whose type has left the type cache, for example after
             // RefreshCache.
-            var removeRefTypes = _loadedWorkflowInstances.Where(x1 => !_loadedWftypes.ContainsValue(x1.Key)).Select(x1 => x1.Key).ToList();
-            foreach (var _key in removeRefTypes)
+            lock (_loadedWorkflowInstances)
             {
-                _loadedWorkflowInstances.Remove(_key);
+                var removeRefTypes = _loadedWorkflowInstances.Where(x1 => !_loadedWftypes.ContainsValue(x1.Key)).Select(x1 => x1.Key).ToList();
+                foreach (var _key in removeRefTypes)
+                {
+                    _loadedWorkflowInstances.Remove(_key);
+                }
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Prisavia.Engine.Domain;
 using Prisavia.Utilities;
 using Prisavia.Workflow;
@@ -74,6 +75,13 @@ namespace Prisavia.Engine.Tests
             return Db.Scalar("SELECT count(*) FROM FlowNode WHERE ProcId = @p0 AND " + where, procId);
         }
 
+        private static int LoadedWorkflows()
+        {
+            var runtime = (System.Workflow.Runtime.WorkflowRuntime)typeof(StateMachineWorkflowFacade)
+                .GetField("_workflowRuntime", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return runtime.GetLoadedWorkflows().Count;
+        }
+
         [Fact]
         public void GetDataOpensANewDocumentAtTheInitialStep()
         {
@@ -100,6 +108,10 @@ namespace Prisavia.Engine.Tests
             Assert.Equal(1L, NodeCount(proc.Id, "SendStepName = '' AND Receiver = 'u1'"));
             Assert.Equal(1L, NodeCount(proc.Id, "SendStepName = '起草' AND Receiver = 'u3' AND EndTime IS NULL"));
             Assert.Equal("T1", Db.Scalar("SELECT EleValue FROM FlowProp WHERE ProcId = @p0", proc.Id));
+
+            int loaded = LoadedWorkflows();
+            Assert.Equal("选定的用户不能为空！", Assert.Throws<ArgumentException>(() => Send(Open(Unstructured, "u1"), "审核")).Message);
+            Assert.Equal(loaded, LoadedWorkflows());
         }
 
         [Fact]
