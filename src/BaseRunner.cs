@@ -116,9 +116,10 @@ namespace Prisavia.Engine.Domain {
                     }
                 }
             } else {
-                // With no element list, a new enabled element is built for each id; if Children is
-                // null the Clear below throws.
+                // With no element list, a new enabled element is built for each id into a new
+                // Children list.
                 if (ids != null) {
+                    msg.Data.Children = new List<EleData>();
                     foreach (string id in ids) {
                         string pid = id;
                         EleData data = new EleData();

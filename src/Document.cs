@@ -115,6 +115,9 @@ namespace Prisavia.Engine.Domain
                     _environ.AuthorId = _environ.StaffId;
                 }
                 else{
+                    FlowProcEntity stored = new FlowProcFacade().GetProc(_environ.DataId, _environ.ProcId);
+                    if (stored != null)
+                        curProc.AuthorId = stored.AuthorId;
                     _environ.AuthorId = curProc.AuthorId;
                 }
                 // The environment is written back, so later calls on the same FlowEnviron see this

@@ -144,6 +144,9 @@ namespace Prisavia.Engine.Domain
     [OperationContract(Name = "ShowTraceData")]
     public FlowMsg ShowTraceData(FlowMsg msg)
     {
+      if (!new StepNode(msg.Environ).IsInProc())
+        throw new ArgumentException("当前用户不处于流程之中，访问为非法！");
+
       msg = FlowData.GetRunnerNameAndCodeVersion(msg);
       msg.Runner = GetRunnerInstance(msg.Document.RunnerName, msg);
       msg = msg.Runner.GetData(msg);

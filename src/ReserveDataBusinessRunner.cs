@@ -108,7 +108,10 @@ namespace Prisavia.Engine.Domain
             foreach (EleData ed in ele.Children)
             {
                 if (string.IsNullOrEmpty(ed.DataPropName))
+                {
+                    EleDataToProps(ed, props);
                     continue;
+                }
 
                 if (ed.Value == null)
                 {
@@ -141,8 +144,9 @@ namespace Prisavia.Engine.Domain
 
                 props.Add(prop);
                
-                // Children are visited depth-first, but a node with no property name or an empty
-                // value is skipped along with its whole subtree.
+                // Children are visited depth-first. A node with no property name (a group) is not
+                // stored but its children are; a node with an empty value is skipped along with its
+                // whole subtree.
                 EleDataToProps(ed, props);
             }
         }
@@ -163,9 +167,9 @@ namespace Prisavia.Engine.Domain
                 var sql = Factory.Queryable<SqlExpression>();
                 var qry = sql.Qry<FlowPropEntity>();
                 // The delete comes first in the list so older records for this process are removed
-                // before the new ones are added; it matches on ProcId only, so every data id under
-                // the process is cleared.
-                WhereExpression<FlowPropEntity> exp = sql.Delete<FlowPropEntity>(_ => qry).Where(_ => qry.ProcId == ProcId);
+                // before the new ones are added; it matches on ProcId and DataId, so the records of
+                // other data ids under the process stay.
+                WhereExpression<FlowPropEntity> exp = sql.Delete<FlowPropEntity>(_ => qry).Where(_ => qry.ProcId == ProcId && qry.DataId == DataId);
                 os.Add(exp);
                 foreach (var pr in props)
                 {

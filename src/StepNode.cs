@@ -138,9 +138,9 @@ namespace Prisavia.Engine.Domain {
                 // to.
                 if (entities.Count == 1)
                     throw new CustomException("只处理了一个步骤，没有回退步骤！");
-                // Takes the sender of the first node, in StartTime order, whose receive step
+                // Takes the sender of the latest node, in StartTime order, whose receive step
                 // matches curStepName once its suffix is removed.
-                foreach (FlowNodeEntity _entity in entities)
+                foreach (FlowNodeEntity _entity in Enumerable.Reverse(entities))
                     if (ClearRemark(_entity.ReceiveStepName) == curStepName) {
                         _lastStepName = _entity.SendStepName;
                         break;
@@ -177,15 +177,15 @@ namespace Prisavia.Engine.Domain {
             // With no rows, null is returned, not an empty list.
             if (entities.Count > 0) {
                 // Rows are ordered by StartTime, then EndTime. The last row is the current step,
-                // and the row before it is the previous one: with 5 rows and isTerminate false,
-                // index 3 is used.
+                // and the last row of another step before it is the previous one, since the
+                // current step can have several receivers.
                 var _index = entities.Count - 1;
                 if (isTerminate == false) {
-                    // With one row there is no earlier step, so the call fails instead of indexing
-                    // at -1.
-                    if (entities.Count == 1)
+                    // With no row of an earlier step, as with one row, the call fails instead of
+                    // indexing at -1.
+                    _index = entities.FindLastIndex(_ => _.ReceiveStepName != entities[entities.Count - 1].ReceiveStepName);
+                    if (_index < 0)
                         throw new CustomException("只处理了一个步骤，没有最近步骤！");
-                    _index = entities.Count - 2;
                 }
                 var _lastStepName = entities[_index].ReceiveStepName;
                 // Takes every receiver of that step, because one step can be sent to several users
@@ -252,7 +252,7 @@ namespace Prisavia.Engine.Domain {
             var realOriginName = ClearRemark(originName);
             var stepExisted = where.GetEntities()
                 .Where(x1 => ClearRemark(x1.ReceiveStepName) == realOriginName)
-                .OrderBy(x1 => x1.ReceiveStepName).Select(x1=>x1.ReceiveStepName).ToList();
+                .OrderBy(x1 => x1.ReceiveStepName.Length).ThenBy(x1 => x1.ReceiveStepName).Select(x1=>x1.ReceiveStepName).ToList();
 
             var stepName = originName;
             if (isReadOnly) {

@@ -59,7 +59,7 @@ namespace Prisavia.Engine.Domain
 
       // 删除旧数据
       if (!string.IsNullOrEmpty(args.FlowMsg.Environ.ProcId))
-        objs.AddRange(GetDeleteCommands(tableName, args.FlowMsg.Environ.ProcId));
+        objs.AddRange(GetDeleteCommands(tableName, BusinessRunner.UnWrapProcId(args.FlowMsg.Environ.ProcId)));
       bool isEnd = false;
       if (nextStep == "结束") isEnd = true;
       objs.AddRange(GetInsertCommands(msg, tableName, entityName, cols, finalNodes, isEnd));
@@ -226,7 +226,7 @@ namespace Prisavia.Engine.Domain
       EleData data = new EleData();
       if (!string.IsNullOrEmpty(entityTableName) && !string.IsNullOrEmpty(msg.Environ.ProcId) && !string.IsNullOrEmpty(msg.Environ.DataId))
       {
-        data = GetEleData(entityTableName, msg.Environ.ProcId, msg.Environ.DataId, msg.Data.DataType);
+        data = GetEleData(entityTableName, BusinessRunner.UnWrapProcId(msg.Environ.ProcId), msg.Environ.DataId, msg.Data.DataType);
       }
       msg.Data = data;
 
@@ -259,7 +259,7 @@ namespace Prisavia.Engine.Domain
           {
             if (table.Columns[i].FirstObject.ToLower() == p.Name.ToLower())
             {
-              p.SetValue(returnValue, (table.Rows[0][i] is DBNull) ? null : Convert.ChangeType(table.Rows[0][i], p.PropertyType), null);
+              p.SetValue(returnValue, (table.Rows[0][i] is DBNull) ? null : Convert.ChangeType(table.Rows[0][i], Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType), null);
             }
           }
         }

@@ -41,6 +41,7 @@ namespace Prisavia.Engine.Domain
             if (entity != null)
             {
                 _workflowCompletedStepName = Doc.StepName;//表单采用表单的步骤名称
+                entity.DataStepName = stepName;
 
                 //获取表单当前处理人
                 entity.Handler = Step.GetCurHandlers(args.FlowMsg.Step.PickedUsers.ResultUserIds);

@@ -23,7 +23,7 @@ namespace Prisavia.Engine.Tests
     public class LeaveForm : CallbackEntityBase
     {
         public string Title { get; set; }
-        public int Amount { get; set; }
+        public int? Amount { get; set; }
     }
 
     public class FlowTests
@@ -153,12 +153,31 @@ namespace Prisavia.Engine.Tests
         public void ARepeatedStepWithTwoReceiversIsSentOnFromItsOwnPass()
         {
             string procId = Send(Open(Unstructured, "u1"), "审核", "u2", "u3").Id;
+            List<FlowNodeEntity> last = new FlowFacade().GetLastStep(Msg(Unstructured, "u1", procId).Environ);
+            Assert.Equal("起草", last.Single().ReceiveStepName);
             new FlowFacade().Back(Open(Unstructured, "u3", procId));
             Send(Open(Unstructured, "u1", procId), "审核", "u2", "u3");
             new FlowFacade().Back(Open(Unstructured, "u3", procId));
 
             Assert.Equal(0L, NodeCount(procId, "ReceiveStepName = '审核$1' AND EndTime IS NULL"));
             Assert.Equal(1L, NodeCount(procId, "ReceiveStepName = '起草$2' AND Receiver = 'u1' AND EndTime IS NULL"));
+        }
+
+        [Fact]
+        public void AfterAnotherRoundBackGoesToTheLatestSenderAndTheAuthorStays()
+        {
+            string dataId = new FlowDataFacade().SaveFlowData(new FlowDataEntity { Name = "会签", HosCode = "H1", RunnerName = "UnstructuredRunner",
+                FlowXoml = Db.Markup.Replace("{0}", "").Replace("<StateActivity x:Name=\"结束\" />", "<StateActivity x:Name=\"会签\"><EventDrivenActivity x:Name=\"会签_送审\">"
+                    + "<SetStateActivity TargetStateName=\"审核\" /></EventDrivenActivity></StateActivity><StateActivity x:Name=\"结束\" />") }).Id;
+            string procId = Draft(dataId);
+            new FlowFacade().Back(Open(dataId, "u3", procId));
+            Send(Open(dataId, "u2", procId), "会签", "u9");
+            Send(Open(dataId, "u9", procId), "审核", "u3");
+            new FlowFacade().Back(Open(dataId, "u3", procId));
+
+            Assert.Equal("u1", Db.Scalar("SELECT AuthorId FROM FlowProc WHERE FlowProcId = @p0", procId));
+            Assert.Equal("会签$1", Db.Scalar("SELECT StepName FROM FlowProc WHERE FlowProcId = @p0", procId));
+            Assert.Equal(1L, NodeCount(procId, "ReceiveStepName = '会签$1' AND Receiver = 'u9' AND EndTime IS NULL"));
         }
 
         [Fact]
@@ -203,6 +222,11 @@ namespace Prisavia.Engine.Tests
                 Assert.Equal("v" + version, new FlowFacade().ShowTraceData(msg).Data.Children.Single().Value);
             }
             Assert.Equal("v2", new FlowFacade().ShowTraceData(Msg(dataId, "u3", procId)).Data.Children.Single().Value);
+            Assert.Throws<ArgumentException>(() => new FlowFacade().ShowTraceData(Msg(dataId, "u2", procId)));
+
+            FlowMsg open = Msg(dataId, "u1");
+            open.Data.Children = null;
+            Assert.Equal(new[] { "Title", "Amount" }, new FlowFacade().GetData(open).Data.Children.Select(x => x.DataPropName));
         }
 
         [Fact]
@@ -251,13 +275,17 @@ namespace Prisavia.Engine.Tests
             FlowMsg msg = Msg(dataId, "u1");
             msg.Environ.Wrapper.BusinessRunnerType = typeof(ReserveDataBusinessRunner);
             msg = new FlowFacade().GetData(msg);
-            msg.Data = Fields("R1");
+            msg.Data = new EleData { Children = { new EleData { EleName = "组", Children = { new EleData { DataPropName = "Title", Value = "R1" } } } } };
             string procId = Send(msg, "审核", "u3").Id;
             Assert.StartsWith("F", procId);
+            Db.Execute("INSERT INTO FlowProp (FlowPropId, HosCode, DataId, ProcId, EleValue) VALUES (@p0, 'H1', 'other', @p1, 'kept')", procId + "o", procId);
 
             FlowMsg read = Msg(dataId, "u3", procId);
             read.Environ.Wrapper.BusinessRunnerType = typeof(ReserveDataBusinessRunner);
-            Assert.Equal("R1", new FlowFacade().GetData(read).Data.Children.Single().Value);
+            read = new FlowFacade().GetData(read);
+            Assert.Equal("R1", read.Data.Children.Single().Value);
+            Send(read, "结束");
+            Assert.Equal("kept", Db.Scalar("SELECT EleValue FROM FlowProp WHERE ProcId = @p0 AND DataId = 'other'", procId));
         }
 
         [Fact]

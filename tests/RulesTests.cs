@@ -59,6 +59,12 @@ namespace Prisavia.Engine.Tests
             Assert.Equal("审核$1", step.GetStepName("审核", true));
             Assert.Equal("结束", step.GetStepName("结束", false));
             Assert.Equal("审核", StepNode.ClearRemark("审核$2"));
+
+            string many = Guid.NewGuid().ToString();
+            for (int i = 0; i <= 10; i++)
+                Node(many, "起草", i == 0 ? "审核" : "审核$" + i, "u3", true);
+            Assert.Equal("审核$11", new StepNode(Environ(many)).GetStepName("审核", false));
+            Assert.Equal("审核$10", new StepNode(Environ(many)).GetStepName("审核", true));
         }
 
         [Fact]
