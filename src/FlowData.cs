@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -32,17 +33,17 @@ namespace Prisavia.Engine.Domain
         /// <summary>
         /// 已经加载过的FlowData的集合
         /// </summary>
-        private static Dictionary<string, FlowDataEntity> _loadedFlowDatas = new Dictionary<string, FlowDataEntity>();
+        private static ConcurrentDictionary<string, FlowDataEntity> _loadedFlowDatas = new ConcurrentDictionary<string, FlowDataEntity>();
 
         /// <summary>
         /// 已经被缓冲的PickedUsers集合,其中string为PickedUsers对所包含的值.
         /// </summary>
-        private static Dictionary<string, List<string>> _loadedPickedUserIds = new Dictionary<string, List<string>>();
+        private static ConcurrentDictionary<string, List<string>> _loadedPickedUserIds = new ConcurrentDictionary<string, List<string>>();
 
         /// <summary>
         /// 已经被缓冲的PickedUsers集合,其中string为PickedUsers对所包含的值.
         /// </summary>
-        private static Dictionary<string, DataTable> _loadedPickedUserTables = new Dictionary<string, DataTable>();
+        private static ConcurrentDictionary<string, DataTable> _loadedPickedUserTables = new ConcurrentDictionary<string, DataTable>();
 
         /// <summary>
         /// 对缓冲进行初始化
@@ -107,8 +108,7 @@ namespace Prisavia.Engine.Domain
                     lock (_loadedFlowDatas)
                     {
                         // The entry is checked again under the lock, so only one thread queries
-                        // and adds a given DataId. Without this check, Add would throw on a
-                        // duplicate key.
+                        // and adds a given DataId.
                         if (!_loadedFlowDatas.TryGetValue(msg.Environ.DataId, out flow))
                         {
                             var _dataId = msg.Environ.DataId;
@@ -124,7 +124,7 @@ namespace Prisavia.Engine.Domain
                                 throw new CustomException("检查模板数据的RunnerName和CodeVersion时出错");
 
                             flow = result[0];
-                            _loadedFlowDatas.Add(_dataId, flow);
+                            _loadedFlowDatas[_dataId] = flow;
                         }
                     }
                 }
@@ -157,15 +157,15 @@ namespace Prisavia.Engine.Domain
         {
             //为找到的得到的PickedUsers设置一个新的Key值
             string key = pickedUsers.Type.ToString();
-            // Key example: type A, users u1,u2, no depts, role r1, value v gives "Au1.u2.r1.v".
-            // The ids are not tagged by kind, so the same ids under a different grouping give the
-            // same key.
+            // Key example: type A, users u1,u2, no depts, role r1, value v gives "AUu1.Uu2.Rr1.v".
+            // The ids are tagged by kind, so the same ids under a different grouping give another
+            // key.
             foreach (string id in pickedUsers.UserIds)
-                key += id + ".";
+                key += "U" + id + ".";
             foreach (string id in pickedUsers.DeptIds)
-                key += id + ".";
+                key += "D" + id + ".";
             foreach (string id in pickedUsers.RoleIds)
-                key += id + ".";
+                key += "R" + id + ".";
             key += pickedUsers.Value;
 
             List<string> result = null;
@@ -180,13 +180,13 @@ namespace Prisavia.Engine.Domain
                         // Each row's "Id" column becomes a string; an empty table gives an empty
                         // list, which is cached too.
                         result = _table.AsEnumerable().ToList().Select(_ => _["Id"].ToString()).ToList();
-                        _loadedPickedUserIds.Add(key, result);
-                        _loadedPickedUserTables.Add(key, _table);
+                        _loadedPickedUserTables[key] = _table;
+                        _loadedPickedUserIds[key] = result;
                     }
                 }
             }
             // The table is read by key outside the lock. This relies on both dictionaries being
-            // filled together.
+            // filled together, the table first.
             table = _loadedPickedUserTables[key];
             return result;
         }

@@ -107,8 +107,6 @@ namespace Prisavia.Engine.Domain
                     Assembly compileFlow = BlockCompiler.CompileWorkflow(flowData.FlowXoml, flowData.FlowRules
                         , "Prisavia.Workflow.CustomWorkflow1", outputAssemblyFile);
 
-                    //汇编完成后更新缓存
-                    FlowData.RefreshCache(flowData.Id);
                     flowData.FlowBytes = File.ReadAllBytes(compileFlow.Location);
                 }
 
@@ -139,6 +137,8 @@ namespace Prisavia.Engine.Domain
             }
 
             MappingFacade.UpdateList(new object[] { flowData });
+            //保存完成后更新缓存，之后的调用读到新的定义
+            FlowData.RefreshCache(flowData.Id);
 
             return flowData;
         }

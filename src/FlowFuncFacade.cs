@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Collections.Concurrent;
 using Prisavia.Common.Domain;
 using Prisavia.Common.Surface;
 using Prisavia.Workflow;
@@ -147,7 +148,7 @@ namespace Prisavia.Engine.Domain
 
         }
 
-        private static Dictionary<string, Type> _loadedFuncTypes = new Dictionary<string, Type>();
+        private static ConcurrentDictionary<string, Type> _loadedFuncTypes = new ConcurrentDictionary<string, Type>();
         /// <summary>
         /// 取得动态方法类型
         /// </summary>
@@ -157,15 +158,17 @@ namespace Prisavia.Engine.Domain
         public static Type GetDynamicFuncType(string hosCode,string funcName)
         {
             Type funcType = null;
+            // Each unit has its own functions, so the cache key holds the unit code too.
+            string key = hosCode + "/" + funcName;
 
-            if (!_loadedFuncTypes.TryGetValue(funcName, out funcType))
+            if (!_loadedFuncTypes.TryGetValue(key, out funcType))
             {
                 lock (_loadedFuncTypes)
                 {
-                    if (!_loadedFuncTypes.TryGetValue(funcName, out funcType))
+                    if (!_loadedFuncTypes.TryGetValue(key, out funcType))
                     {
                         funcType = FlowFuncFacade.GetDynamicType(hosCode ,funcName);
-                        _loadedFuncTypes.Add(funcName, funcType);
+                        _loadedFuncTypes[key] = funcType;
                     }
                 }
             }

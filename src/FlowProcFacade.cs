@@ -26,9 +26,9 @@ namespace Prisavia.Engine.Domain {
             // A null list throws here, before any delete expression is built.
             GeneralMethod.VerifyNull(new object[] { procIds, "procIds" });
 
-            // An empty list returns at once, so no statement and none of the extra items in trans
-            // are submitted.
-            if (procIds.Count == 0)
+            // An empty list with no extra items returns at once; with items in trans they are
+            // submitted, and the deletes match nothing.
+            if (procIds.Count == 0 && trans == null)
                 return;
 
             SqlExpression syntax = Factory.Queryable<SqlExpression>();

@@ -266,7 +266,7 @@ namespace Prisavia.Engine.Domain
             PositLevelEntity qPositLevelEntity = sqlExpress.Qry<PositLevelEntity>();
             var wExpress = sqlExpress.Select(_ => new { qPositLevelEntity.PositLevel })
                 .From(_ => new { qPositLevelEntity })
-                .Where(_ => qPositLevelEntity.HosCode == "E001" && qPositLevelEntity.PositId == postid);
+                .Where(_ => qPositLevelEntity.HosCode == HosCode && qPositLevelEntity.PositId == postid);
             System.Data.DataTable temp = wExpress.GetTable();
             if (temp.Rows.Count == 0) { return 1000; }
             else

@@ -31,10 +31,18 @@ namespace Prisavia.Engine.Tests
             Assert.Equal(2, (int)Db.Scalar("SELECT CodeVersion FROM FlowData WHERE FlowDataId = @p0", saved.Id));
             Assert.NotEqual(firstCode, (string)Db.Scalar("SELECT Code FROM FlowData WHERE FlowDataId = @p0", saved.Id));
 
-            var remote = new FlowDataEntity { Name = "远程", HosCode = "H1", Dntype = "11", FlowXoml = "not markup" };
+            var remote = new FlowDataEntity { Name = "远程", HosCode = "H1", Dntype = "11", FlowXoml = "not markup", RunnerName = "UnstructuredRunner" };
             remote = new FlowDataFacade().SaveFlowData(remote);
             Assert.Null(remote.FlowBytes);
             Assert.Equal(1, (int)Db.Scalar("SELECT CodeVersion FROM FlowData WHERE FlowDataId = @p0", remote.Id));
+
+            var msg = new FlowMsg();
+            msg.Environ.DataId = remote.Id;
+            FlowData.GetRunnerNameAndCodeVersion(msg);
+            remote.RunnerName = "StructuredRunner";
+            new FlowDataFacade().SaveFlowData(remote);
+            msg.Document.RunnerName = null;
+            Assert.Equal("StructuredRunner", FlowData.GetRunnerNameAndCodeVersion(msg).Document.RunnerName);
         }
 
         [Theory]

@@ -95,6 +95,11 @@ namespace Prisavia.Engine.Tests
             func.Content = "public int V() { return 3; }";
             new FlowFuncFacade().SaveFunc(func);
             Assert.Equal(3, Invoke(func.Code + "()"));
+
+            new FlowFuncFacade().SaveFunc(new FlowFuncEntity { HosCode = "H2", Code = func.Code, Content = "public int V() { return 9; }" });
+            Assert.Equal(3, Invoke(func.Code + "()"));
+            msg.Environ.HosCode = "H2";
+            Assert.Equal(9, new FlowFuncFacade().Invoke(msg, func.Code + "()").Value);
         }
 
         [Fact]
@@ -114,7 +119,7 @@ namespace Prisavia.Engine.Tests
             msg.Step.NextStep = "结束";
             msg.Step.DefineNextSteps.Add(new TokenNode { Name = "结束", IsEnd = true });
 
-            Assert.Equal("新|False|5|G|True|5|7|3|1000|3|5", Invoke(probe + "()", msg));
+            Assert.Equal("新|False|5|G|True|5|7|3|1000|3|3", Invoke(probe + "()", msg));
             Assert.Equal("新", msg.Data.Children[0].Value);
         }
 

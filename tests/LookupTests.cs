@@ -108,7 +108,7 @@ namespace Prisavia.Engine.Tests
             Assert.NotNull(facade.GetProc(dataId, procId + "x"));
 
             facade.DelProcs(new List<string>(), new object[] { new FlowProcEntity { Id = procId + "y", DataId = dataId } });
-            Assert.Null(facade.GetProc(dataId, procId + "y"));
+            Assert.NotNull(facade.GetProc(dataId, procId + "y"));
             facade.DelProcs(new List<string> { procId + "x" }, null);
             Assert.Null(facade.GetProc(dataId, procId + "x"));
         }
