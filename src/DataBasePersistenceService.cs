@@ -196,7 +196,6 @@ namespace Prisavia.Engine.Domain {
                 }
 
                 tran.Commit();
-                cmd.Dispose();
             } catch (Exception ex) {
                 // Any failure is wrapped in an ArgumentException carrying only the original
                 // message text.
@@ -206,6 +205,10 @@ namespace Prisavia.Engine.Domain {
             } finally {
                 if (cnn.State == ConnectionState.Open)
                     cnn.Close();
+                if (tran != null)
+                    tran.Dispose();
+                cmd.Dispose();
+                cnn.Dispose();
             }
         }
 
@@ -281,6 +284,9 @@ namespace Prisavia.Engine.Domain {
                 if (cnn.State == ConnectionState.Open)
                     cnn.Close();
                 cmd.Dispose();
+                if (tran != null)
+                    tran.Dispose();
+                cnn.Dispose();
             }
         }
 

@@ -326,7 +326,7 @@ namespace Prisavia.Engine.Domain
                         }
                         catch
                         {
-                            paras[i] = Activator.CreateInstance(pt);
+                            paras[i] = pt.IsValueType ? Activator.CreateInstance(pt) : null;
                         }
                     }
                     else if (pt.IsArray)
@@ -400,7 +400,7 @@ namespace Prisavia.Engine.Domain
             }
             catch (Exception ex)
             {
-                throw new ArgumentException("加载类型出错，异常信息：" + ex.StackTrace);
+                throw new ArgumentException("加载类型出错，异常信息：" + ex.Message);
             }
         }
 
