@@ -81,7 +81,7 @@ namespace Prisavia.Engine.Domain
             // Also drops the dynamic-method cache and the state-machine cache for this template,
             // so no stale runner or code version survives.
             CacheManager.RemoveCache(FlowDataInfoCacheKey);
-            CacheManager.RemoveCache("Prisavia.Engine.Domain.FlowFuncFacade._loadedFuncTypes(已经被加载的动态方法)");
+            CacheManager.RemoveCache(FlowFuncFacade.LoadedFuncTypeCacheName);
             StateMachineWorkflowFacade.RefreshCache(dataId);
             // The dictionaries are cleared directly as well, so they are empty even if the cache
             // registration has not yet run. All templates are cleared, not only dataId.

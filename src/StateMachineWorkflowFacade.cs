@@ -199,7 +199,7 @@ namespace Prisavia.Engine.Domain
             var issuer = new IssuerFactory().GetUserIssuer(typeof(WorkflowPolicy), environ.StaffId);
             if (environ.IsTerminate)
             {
-                if (!issuer.Contains("Administrator{B2F5D84F-F74F-43C7-83DE-4EFFCA641998}"))
+                if (!issuer.Contains(WorkflowPolicy.RolesAdministrator))
                     throw new CustomException("公文已经结束，非系统管理员无法召回！");
 
                 #region 清理相关数据
@@ -215,7 +215,7 @@ namespace Prisavia.Engine.Domain
             }
             else
             {
-                if (!issuer.Contains("Administrator{B2F5D84F-F74F-43C7-83DE-4EFFCA641998}"))
+                if (!issuer.Contains(WorkflowPolicy.RolesAdministrator))
                 {
                     string sender = GetSender(environ.HosCode, environ.DataId, environ.ProcId);
                     if (environ.StaffId != sender)
