@@ -45,11 +45,11 @@ namespace Prisavia.Engine.Domain {
         /// <summary>
         /// Must be set before Doc or Step is read, otherwise both stay null.
         /// </summary>
-        private FlowMsg fr;
+        private FlowMsg _msg;
 
         public FlowMsg Msg {
-            get { return fr; }
-            set { fr = value; }
+            get { return _msg; }
+            set { _msg = value; }
         }
         /// <summary>
         /// 验证指定的节点是否符合设定的节点规则

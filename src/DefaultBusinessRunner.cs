@@ -116,16 +116,16 @@ namespace Prisavia.Engine.Domain
             {
                 if (!EntityCommon.IsOrmContent(pi.PropertyType))
                     continue;
-                foreach (var status in list)
+                foreach (var prop in list)
                 {
-                    if (pi.Name == status.EleDataPropertyName)
+                    if (pi.Name == prop.EleDataPropertyName)
                     {
-                        object value = status.EleValue;
+                        object value = prop.EleValue;
                         // Long values were written to EleContent, so a non-empty EleContent wins
                         // over EleValue.
-                        if (!string.IsNullOrEmpty(status.EleContent))
+                        if (!string.IsNullOrEmpty(prop.EleContent))
                         {
-                            value = status.EleContent;
+                            value = prop.EleContent;
                         }
                         try
                         {

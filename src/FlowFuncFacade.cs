@@ -335,7 +335,7 @@ namespace Prisavia.Engine.Domain
 
                         Object array = Activator.CreateInstance(pt, inputParas.Length - i);
 
-                        MethodInfo piSetMethod = array.GetType().GetMethod("Set");
+                        MethodInfo setMethod = array.GetType().GetMethod("Set");
                         for (int j = i; j < inputParas.Length; j++)
                         {
                             object obj = null;
@@ -347,7 +347,7 @@ namespace Prisavia.Engine.Domain
                             {
                                 obj = Activator.CreateInstance(et);
                             }
-                            piSetMethod.Invoke(array, new Object[] { j - i, obj });
+                            setMethod.Invoke(array, new Object[] { j - i, obj });
                         }
                         paras[i] = array;
                     }

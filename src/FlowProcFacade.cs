@@ -97,22 +97,22 @@ namespace Prisavia.Engine.Domain {
         /// <returns>所选的业务实体</returns>
         public FlowProcEntity GetProc(string dataId, string procId) {
             var syntax = Factory.Queryable<SqlExpression>();
-            FlowProcEntity prop = syntax.Qry<FlowProcEntity>();
+            FlowProcEntity proc = syntax.Qry<FlowProcEntity>();
             // The process must match both its own id and the document id, so a process id paired
             // with another document finds nothing.
             var exp = syntax.Select(_ => new {
-                prop.AuthorId,
-                prop.DataId,
-                prop.DataStepName,
-                prop.EndTime,
-                prop.Handler,
-                prop.Id,
-                prop.InstanceId,
-                prop.ProcName,
-                prop.StartTime,
-                prop.StepName,
-                prop.UpdateTime
-            }).From(_ => new { prop }).Where(_ => prop.Id == procId && prop.DataId == dataId);
+                proc.AuthorId,
+                proc.DataId,
+                proc.DataStepName,
+                proc.EndTime,
+                proc.Handler,
+                proc.Id,
+                proc.InstanceId,
+                proc.ProcName,
+                proc.StartTime,
+                proc.StepName,
+                proc.UpdateTime
+            }).From(_ => new { proc }).Where(_ => proc.Id == procId && proc.DataId == dataId);
             List<FlowProcEntity> list = exp.GetEntities().ConvertTo<FlowProcEntity>();
             FlowProcEntity result = null;
             // Only the first row is used; if several match, the rest are ignored.

@@ -57,10 +57,10 @@ namespace Prisavia.Engine.Domain
             {
                 // A returned list is flattened into the transaction with null items dropped; any
                 // other single object is added as is.
-                IEnumerable l1 = t as IEnumerable;
-                if (l1 != null)
+                IEnumerable list = t as IEnumerable;
+                if (list != null)
                 {
-                    IEnumerator e = l1.GetEnumerator();
+                    IEnumerator e = list.GetEnumerator();
                     while (e.MoveNext())
                     {
                         if (e.Current != null)

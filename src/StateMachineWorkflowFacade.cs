@@ -297,9 +297,9 @@ namespace Prisavia.Engine.Domain
             {
                 Token token = new Token();
                 token.FlowMsg = msg;
-                Dictionary<string, object> wfParma = new Dictionary<string, object>();
-                wfParma.Add("Token", token);
-                instanceId = Start(wfType, wfParma, msg.Environ.ProcId);
+                Dictionary<string, object> wfParams = new Dictionary<string, object>();
+                wfParams.Add("Token", token);
+                instanceId = Start(wfType, wfParams, msg.Environ.ProcId);
                 msg.Environ.InstanceId = instanceId.ToString();
             }
             // The wait handle is looked up by instance id; it is null when no handle was
@@ -473,8 +473,8 @@ namespace Prisavia.Engine.Domain
 
         private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            int idxComa = args.Name.IndexOf(",");
-            if (idxComa > 0)
+            int commaIndex = args.Name.IndexOf(",");
+            if (commaIndex > 0)
             {
                 string lackingAssemblyName = args.Name.Substring(0, args.Name.IndexOf(","));
                 string _outputDataId = FlowDataFacade.GetOutputAssemblyDataId(lackingAssemblyName);

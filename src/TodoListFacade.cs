@@ -216,9 +216,8 @@ namespace Prisavia.Engine.Domain
                 // Keeps the row with the latest NodeStartTime; on ties First picks the earliest in
                 // list order.
                 DataRow theRow = rows.Where(x => x.GetValue<DateTime>("NodeStartTime") == rows.Select(x1 => x1.GetValue<DateTime>("NodeStartTime")).Max()).First();
-                // Despite the variable name this holds NodeEndTime; MinValue means the kept step
-                // is still unhandled.
-                DateTime nodeStartTime = theRow.GetValue<DateTime>("NodeEndTime");
+                // MinValue means the kept step is still unhandled.
+                DateTime nodeEndTime = theRow.GetValue<DateTime>("NodeEndTime");
 
                 //除掉其他的记录
                 foreach (DataRow row in rows)
@@ -230,8 +229,8 @@ namespace Prisavia.Engine.Domain
                 }
 
                 //已办理再出去
-                if (nodeStartTime == DateTime.MinValue && isHandle == true ||
-                   nodeStartTime != DateTime.MinValue && isHandle == false)
+                if (nodeEndTime == DateTime.MinValue && isHandle == true ||
+                   nodeEndTime != DateTime.MinValue && isHandle == false)
                 {
                     // Removes the survivor when it contradicts the filter: unhandled with isHandle
                     // true, or handled with isHandle false. A null isHandle keeps it.

@@ -99,10 +99,10 @@ namespace Prisavia.Engine.Domain
         {
             if (eleData.Children.Count > 0)
             {
-                foreach (var children in eleData.Children)
+                foreach (var child in eleData.Children)
                 {
-                    newList.Add(children);
-                    GetEleDatas(children, newList);
+                    newList.Add(child);
+                    GetEleDatas(child, newList);
                 }
             }
         }
@@ -113,17 +113,17 @@ namespace Prisavia.Engine.Domain
         /// </summary>
         public override FlowMsg GetData(FlowMsg msg)
         {
-            var nohoscode = msg.Environ.HosCode;
-            var noprocid = msg.Environ.ProcId;
-            var nodataid = msg.Environ.DataId;
-            if (!string.IsNullOrEmpty(nohoscode) && !string.IsNullOrEmpty(noprocid) && !string.IsNullOrEmpty(nodataid))
+            var hosCode = msg.Environ.HosCode;
+            var procId = msg.Environ.ProcId;
+            var dataId = msg.Environ.DataId;
+            if (!string.IsNullOrEmpty(hosCode) && !string.IsNullOrEmpty(procId) && !string.IsNullOrEmpty(dataId))
             {
                 var q = Factory.Queryable<SqlExpression>();
                 var prop = q.Qry<FlowPropEntity>();
                 var qry =
                     q.Select(_ => new { prop.EleContent, prop.EleDataPropertyName, prop.EleDataType, prop.EleName, prop.EleValue })
                     .From(_ => new { prop })
-                    .Where(_ => prop.HosCode.EqualsHosCode(nohoscode) && prop.DataId == nodataid && prop.ProcId == noprocid);
+                    .Where(_ => prop.HosCode.EqualsHosCode(hosCode) && prop.DataId == dataId && prop.ProcId == procId);
                 var entities = qry.GetEntities();
                 foreach (var entity in entities)
                 {
