@@ -97,17 +97,15 @@ namespace Prisavia.Engine.Domain {
             if (msg.Data.Children != null && ids != null) {
                 foreach (EleData data in msg.Data.Children) {
                     foreach (string id in ids) {
-                        string pid = id;
-                        if (data.DataPropName == pid)
+                        if (data.DataPropName == id)
                             data.EleEnabled = true;
                     }
                     list.Add(data);
                 }
 
                 foreach (string id in ids) {
-                    string pid = id;
                     EleData data = new EleData();
-                    data.DataPropName = pid;
+                    data.DataPropName = id;
                     // Matches by DataPropName through MyComparer, so a name already present, or
                     // repeated in ids, is added only once.
                     if (!list.Contains(data, new MyComparer())) {
@@ -121,9 +119,8 @@ namespace Prisavia.Engine.Domain {
                 if (ids != null) {
                     msg.Data.Children = new List<EleData>();
                     foreach (string id in ids) {
-                        string pid = id;
                         EleData data = new EleData();
-                        data.DataPropName = pid;
+                        data.DataPropName = id;
                         data.EleEnabled = true;
                         list.Add(data);
                     }
@@ -134,8 +131,7 @@ namespace Prisavia.Engine.Domain {
             // new elements after them.
             msg.Data.Children.Clear();
             foreach (EleData data in list) {
-                EleData data2 = data;
-                msg.Data.Children.Add(data2);
+                msg.Data.Children.Add(data);
             }
         }
 

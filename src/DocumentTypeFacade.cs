@@ -37,8 +37,7 @@ namespace Prisavia.Engine.Domain
                             })
                             .From(_ => new { qry })
                             .Where(_ => qry.HosCode == hosCode && qry.Id == id);
-            DataTable tableInfo = query.GetTable();
-            return tableInfo;
+            return query.GetTable();
         }
         /// <summary>
         /// 根据公文类型名称查询公文类型及加密方式
@@ -55,7 +54,6 @@ namespace Prisavia.Engine.Domain
             if (string.IsNullOrEmpty(name))
                 throw new ArgumentException("公文类型编号丢失");
 
-            string typeName = name;
             var db = Factory.Queryable<SqlExpression>();
             var qry = db.Qry<DocumentTypeEntity>();
             var query =
@@ -66,11 +64,10 @@ namespace Prisavia.Engine.Domain
                      qry.IsEncrypt
                  })
                  .From(_ => new { qry })
-                 .Where(_ => qry.HosCode == hosCode && qry.Name == typeName);
+                 .Where(_ => qry.HosCode == hosCode && qry.Name == name);
             // The columns match GetDocumentTypeInfoById, so callers can read either result the
             // same way.
-            DataTable tableInfo = query.GetTable();
-            return tableInfo;
+            return query.GetTable();
         } 
     }
 }

@@ -33,11 +33,7 @@ namespace Prisavia.Engine.Domain
         /// <returns></returns>
         internal static string GetOutputAssemblyName(FlowDataEntity flowData)
         {
-            string outputAssemblyName;
-
-            outputAssemblyName = WFASSEMBLY_NAME + flowData.Id + "_" + flowData.CodeVersion + "_" + flowData.Code + ".dll";
-
-            return outputAssemblyName;
+            return WFASSEMBLY_NAME + flowData.Id + "_" + flowData.CodeVersion + "_" + flowData.Code + ".dll";
         }
 
         internal static string GetOutputAssemblyDataId(string flowDataName)

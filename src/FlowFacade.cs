@@ -60,8 +60,7 @@ namespace Prisavia.Engine.Domain
     public List<FlowNodeEntity> GetLastStep(FlowEnviron environ)
     {
       StepNode stepBiz = new StepNode(environ);
-      List<FlowNodeEntity> nodes = stepBiz.GetLastStep(environ.IsTerminate);
-      return nodes;
+      return stepBiz.GetLastStep(environ.IsTerminate);
     }
 
     /// <summary>
@@ -126,8 +125,7 @@ namespace Prisavia.Engine.Domain
     public FlowMsg ViewData(FlowMsg msg)
     {
       StepNode nodeBiz = new StepNode(msg.Environ);
-      bool isInProc = nodeBiz.IsInProc();
-      if (!isInProc)
+      if (!nodeBiz.IsInProc())
         throw new ArgumentException("当前用户不处于流程之中，访问为非法！");
 
       msg = FlowData.GetRunnerNameAndCodeVersion(msg);

@@ -92,9 +92,7 @@ namespace Prisavia.Engine.Domain
             sbContent.Append(funcContent);
             sbContent.AppendLine(@"    }");
             sbContent.AppendLine(@"}");
-            string content = sbContent.ToString();
-
-            return content;
+            return sbContent.ToString();
         }
 
         /// <summary>
@@ -137,9 +135,7 @@ namespace Prisavia.Engine.Domain
 
             try
             {
-                Assembly assembly = BlockCompiler.GetCompiledAssembly(SetNamespace(content)); 
-
-                return assembly;
+                return BlockCompiler.GetCompiledAssembly(SetNamespace(content));
             }
             catch (Exception ex)
             {
@@ -287,7 +283,7 @@ namespace Prisavia.Engine.Domain
             {
                 if (ex.InnerException != null)
                 {
-                    if (ex.InnerException as CustomException != null)
+                    if (ex.InnerException is CustomException)
                     {
                         throw ex.InnerException;
                     }

@@ -62,7 +62,7 @@ namespace Prisavia.Engine.Domain
             table.BeginLoadData();
             // Rows must match the column order and types added above, or DataTable.Rows.Add
             // throws.
-            foreach (object[] row in (List<object[]>)express.Rows)
+            foreach (object[] row in express.Rows)
             {
                 table.Rows.Add(row);
             }
@@ -122,11 +122,10 @@ namespace Prisavia.Engine.Domain
             string sql = "SELECT UserGroupId,Code,Name FROM gdaphp.UserGroup a where a.HosCode = {0}";
             // The unit code is passed as a named value bound to the "{0}" token in the SQL rather
             // than spliced into the text, so the query string stays fixed.
-            DataTable dt = this.ExpressToDataTable(this.MappingFacade.QueryExpressTable(sql, new Dictionary<string, object> 
+            return this.ExpressToDataTable(this.MappingFacade.QueryExpressTable(sql, new Dictionary<string, object> 
             { 
                 { "{0}", hosCode }
             }));
-            return dt;
         }
         [OperationContract(Name = "GetAllDept")]
         public List<HspDepartmentEntity> GetAllDept(string hosCode)

@@ -125,8 +125,7 @@ namespace Prisavia.Engine.Domain
         public EleData GetProp(string propName)
         {
             if (Data == null) throw new ArgumentException("Data数据不能为空！");
-            EleData result = RecursiveGetData(Data, propName);
-            return result;
+            return RecursiveGetData(Data, propName);
         }
 
         public Object GetPropValue(string propName)
@@ -305,9 +304,6 @@ namespace Prisavia.Engine.Domain
         /// <returns>节点数据</returns>
         public EleData GetEleDataByGroupName(string groupName)
         {
-            // This new instance is never returned; the method yields either a matching child or
-            // null.
-            EleData result = new EleData();
             // 第一级节点
             if (Data == null) throw new ArgumentException("Data数据不能为空！");
             // A first-level child counts only if its name matches and its Value converts to true;

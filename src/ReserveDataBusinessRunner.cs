@@ -178,7 +178,7 @@ namespace Prisavia.Engine.Domain
                 FlowStep step = FlowStep;
                 // Business data is added only when the chosen next step is an end node; the loop
                 // stops at the first name match.
-                foreach (TokenNode nd in (step.DefineNextSteps))
+                foreach (TokenNode nd in step.DefineNextSteps)
                 {
                     if (nd.Name == step.NextStep)
                     {

@@ -51,8 +51,7 @@ namespace Prisavia.Engine.Domain
             //查看是否workflowruntime中已经存在一个对应guid的实例了
             if (q.Count() > 0)
             {
-                WorkflowInstance ss = q.First();
-                return (WorkflowInstance)workflowRuntime.GetWorkflow(ss.InstanceId);
+                return workflowRuntime.GetWorkflow(q.First().InstanceId);
             }
 
             string _instanceId = instanceId.ToString();
@@ -98,7 +97,7 @@ namespace Prisavia.Engine.Domain
                 _scheduler.RunWorkflow(wi.InstanceId);
             else
             {
-                WorkflowInstance work2 = workflowRuntime.GetWorkflow(instanceId);
+                workflowRuntime.GetWorkflow(instanceId);
             }
 
             return wi;

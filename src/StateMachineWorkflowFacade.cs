@@ -207,11 +207,6 @@ namespace Prisavia.Engine.Domain
                 // reset.
                 doc.RemovePersist();
                 #endregion
-
-                Token token = new Token();
-                token.FlowMsg.Environ = environ;
-                Dictionary<string, object> wfParma = new Dictionary<string, object>();
-                wfParma.Add("Token", token);
             }
             else
             {
@@ -380,8 +375,7 @@ namespace Prisavia.Engine.Domain
             }
             #endregion
 
-            WorkflowInstance instance = null;
-            instance = _workflowRuntime.CreateWorkflow(workflowType, parameters);
+            WorkflowInstance instance = _workflowRuntime.CreateWorkflow(workflowType, parameters);
 
             instance.Start();
             // The first run lets the new instance reach its initial state; only then can SetState
@@ -476,7 +470,7 @@ namespace Prisavia.Engine.Domain
             int commaIndex = args.Name.IndexOf(",");
             if (commaIndex > 0)
             {
-                string lackingAssemblyName = args.Name.Substring(0, args.Name.IndexOf(","));
+                string lackingAssemblyName = args.Name.Substring(0, commaIndex);
                 string _outputDataId = FlowDataFacade.GetOutputAssemblyDataId(lackingAssemblyName);
                 Assembly theAssembly = null;
                 if (_loadedWfAssemblies.TryGetValue(_outputDataId, out theAssembly))

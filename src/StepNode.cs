@@ -496,8 +496,7 @@ namespace Prisavia.Engine.Domain {
             var whereExpression = qry.Select(_ => new { a.Id })
                 .From(_ => new { a })
                 .Where(expression);
-            List<FlowNodeEntity> entities = whereExpression.GetEntities().ConvertTo<FlowNodeEntity>();
-            return entities;
+            return whereExpression.GetEntities().ConvertTo<FlowNodeEntity>();
         }
     }
 }

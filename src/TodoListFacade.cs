@@ -95,9 +95,8 @@ namespace Prisavia.Engine.Domain
             };
             // EndTime == null keeps only steps the receiver has not finished.
             var condition = Factory.Where(x => todoEntity.HosCode == hosCode && todoEntity.Receiver == staffId && todoEntity.EndTime == null);
-            var where = querySql.Select(x1 => new { todoEntity.ProcName, todoEntity.StartTime }).From(t => new { t = todoEntity }).Where(condition)
+            return querySql.Select(x1 => new { todoEntity.ProcName, todoEntity.StartTime }).From(t => new { t = todoEntity }).Where(condition)
                          .OrderBy(x1 => new { todoEntity.StartTime }).GetTable();
-            return where;
         }
 
         /// <summary>
@@ -109,10 +108,9 @@ namespace Prisavia.Engine.Domain
             GeneralMethod.VerifyNull(hosCode, "HosCode", staffId, "StaffId");
             var querySql = Factory.Queryable<SqlExpression>();
             FlowProcEntity procEntity = querySql.Qry<FlowProcEntity>();
-            var where = querySql.Select(x => new { procEntity.ProcName, procEntity.StartTime }).From(t => new { t = procEntity })
+            return querySql.Select(x => new { procEntity.ProcName, procEntity.StartTime }).From(t => new { t = procEntity })
                 .Where(x1 => procEntity.HosCode == hosCode && procEntity.AuthorId == staffId)
                 .OrderBy(x1 => new { procEntity.StartTime }).GetTable();
-            return where;
         }
 
         /// <summary>
